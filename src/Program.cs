@@ -41,7 +41,7 @@ public static class Program
             var raw = DeviceScanner.Scan();
             // Empty ports are left out here. The window rebuilds from the same raw scan using its
             // own checkbox.
-            var current = DeviceScanner.Build(raw, LabelStore.Load(), includeEmpty: false);
+            var current = DeviceScanner.Build(raw, LabelStore.Load(), showEmptyPorts: false);
             var diffs = Comparer.Compare(basis, current);
 
             if (!Comparer.NeedsAttention(diffs))
