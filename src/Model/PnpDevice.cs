@@ -21,11 +21,11 @@ public sealed class PnpDevice
     public string Name => FriendlyName ?? DeviceDesc ?? InstanceId;
 
     /// <summary>
-    /// The PCIROOT path names the physical port and is the label key. An empty port's key
-    /// "{hub path}#USB(p)" equals this path of a device later plugged in there.
+    /// The PCIROOT(…)#…#USB(n) path names the physical port and is the label key. An empty port's
+    /// key "{hub path}#USB(p)" equals this path of a device later plugged in there, so a root hub
+    /// takes its PCIROOT path too, not an ACPI one.
     /// </summary>
     public string? PreferredPath =>
-        LocationPaths.FirstOrDefault(p => p.StartsWith("PCIROOT(", StringComparison.OrdinalIgnoreCase)
-                                          && p.Contains("#USB(", StringComparison.OrdinalIgnoreCase))
+        LocationPaths.FirstOrDefault(p => p.StartsWith("PCIROOT(", StringComparison.OrdinalIgnoreCase))
         ?? LocationPaths.FirstOrDefault();
 }
