@@ -1,5 +1,4 @@
 using System.IO;
-using System.Windows;
 using UsbPortMap.Model;
 using UsbPortMap.Services;
 

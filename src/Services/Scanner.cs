@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using UsbPortMap.Model;
 using UsbPortMap.Native;
 
