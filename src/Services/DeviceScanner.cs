@@ -204,7 +204,7 @@ public static class DeviceScanner
                 string key = dc?.PreferredPath ?? $"{hubId}#USB({p})";
                 if (dc == null && !showEmptyPorts) continue;
 
-                string pc = chain + $" › Port {p}";
+                string pc = $"{chain} › Port {p}";
                 string lbl = labels.TryGetValue(key, out var l) && !string.IsNullOrWhiteSpace(l) ? "  „" + l + "“" : "";
 
                 var portNode = new UsbTreeNode
@@ -285,8 +285,8 @@ public static class DeviceScanner
             var usbDev = cp.IsPresent ? FindUsbPhysical(raw, cp.Parent) : null;
             // The "" key never matches, so rec stays null when no USB device was found.
             usbByInstance.TryGetValue(usbDev?.InstanceId ?? "", out var rec);
-            (string? vid, string? pid) = rec != null ? (rec.Vid, rec.Pid) : ParseVidPid(new[] { cp.InstanceId }.Concat(cp.HardwareIds).ToArray());
-            var rec2 = new ComPortRecord
+            (string? vid, string? pid) = rec != null ? (rec.Vid, rec.Pid) : ParseVidPid([cp.InstanceId, .. cp.HardwareIds]);
+            var comRec = new ComPortRecord
             {
                 InstanceId = cp.InstanceId,
                 Name = cp.Name,
@@ -299,12 +299,12 @@ public static class DeviceScanner
                 PortDescription = rec?.PortDescription ?? (cp.IsPresent ? "kein USB-Gerät" : "—"),
                 IsPresent = cp.IsPresent
             };
-            res.ComPorts.Add(rec2);
+            res.ComPorts.Add(comRec);
             if (rec != null)
             {
-                rec.ComPorts.Add(rec2.PortName);
+                rec.ComPorts.Add(comRec.PortName);
                 if (deviceNodes.TryGetValue(rec.InstanceId, out var n))
-                    n.Children.Add(new UsbTreeNode { Kind = NodeKind.Com, Icon = "⇄", Title = rec2.PortName + "  –  " + rec2.Name });
+                    n.Children.Add(new UsbTreeNode { Kind = NodeKind.Com, Icon = "⇄", Title = comRec.PortName + "  –  " + comRec.Name });
             }
         }
         // The sort is numeric, so COM10 comes after COM9, not after COM1.
