@@ -63,7 +63,7 @@ public partial class MainWindow : Window
         // A scan handed over by the check is reused, so the window shows exactly the state that
         // triggered it.
         if (_raw != null) Rebuild();
-        else                   await ScanAsync();
+        else await ScanAsync();
 
         if (_basis != null)
         {
